@@ -9,6 +9,8 @@ using BELVIVIK.ElleFen;
 using Object = UnityEngine.Object;
 using WoodKit = BELVIVIK.WoodKit;
 
+[assembly: MelonInfo(typeof(Aquarium.AqCore), "Fish Tank and Aquarium", "1.0.0", "BELVIVIK")]
+
 namespace Aquarium;
 
 // Fish Tank and Aquarium: a buildable aquarium you stock with fish. Tanks and fish come from the
