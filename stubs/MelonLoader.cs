@@ -1,5 +1,5 @@
-// Stand-in for MelonLoader (the loader): the mod base class with its console logger, the MelonInfo
-// attribute the loader finds a mod by, and preferences read from UserData/MelonPreferences.cfg.
+// Stand-in for MelonLoader (the loader): the mod base class, its console logger, the MelonInfo attribute,
+// and preferences read from UserData/MelonPreferences.cfg.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for the game's player inventory: eight slots, each stacking one item up to its stack limit.
+// Stand-in for the game's player inventory: eight slots, each one item up to its stack limit.
 using System.Collections.Generic;
 using System.Linq;
 using Il2CppScheduleOne.ItemFramework;

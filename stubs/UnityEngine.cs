@@ -9,7 +9,7 @@ using N = System.Numerics;
 
 namespace UnityEngine;
 
-public enum HideFlags { None, DontUnloadUnusedAsset = 32 }
+public enum HideFlags { DontUnloadUnusedAsset = 32 }
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube }
 public enum TextureFormat { RGBA32 = 4 }
 public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }

@@ -49,7 +49,7 @@ internal static class Tank
         p.GetComponent<Renderer>().sharedMaterial = m;
     }
 
-    // A spot in the water, far enough from its sides for the longest fish
+    // A spot in the water, clear of its sides for the longest fish
     private static Vector3 Spot() => WaterCentre + new Vector3(R(WaterSize.x - 0.3f), R(WaterSize.y - 0.15f), R(WaterSize.z - 0.3f));
     private static float R(float span) => ((float)Rng.NextDouble() - 0.5f) * span;
 
