@@ -88,22 +88,21 @@ public sealed class AqCore : MelonMod
             foreach (var kind in Kinds)
             {
                 if (kind.FromFishing) { continue; }  // your own catches, picked up while fishing, not bought
-                var k = kind;  // capture this fish for the lambdas
                 WoodKit.Catalog.Add(new WoodKit.ItemSpec
                 {
                     Id = kind.Id, Name = kind.Name, Price = kind.Price, Kind = WoodKit.PlaceKind.Ground, StackLimit = 10, RotateStep = 45f,
-                    IconColor = new Color(0.2f, 0.5f, 0.8f), BuildModel = () => FishBag(k),
+                    IconColor = new Color(0.2f, 0.5f, 0.8f), BuildModel = () => FishBag(kind),
                     IconModel = () =>
                     {
                         // The fish turned side-on and enlarged for the icon
-                        var orb = new GameObject("aq_icon");
+                        var icon = new GameObject("aq_icon");
                         // The icon fish is scaled 3x after LoadFish has already sized it to its
                         // Size in metres.
-                        GameObject fish = LoadFish(k);
-                        fish.transform.SetParent(orb.transform, false);
+                        GameObject fish = LoadFish(kind);
+                        fish.transform.SetParent(icon.transform, false);
                         fish.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
                         fish.transform.localScale = Vector3.one * 3f;
-                        return orb;
+                        return icon;
                     },
                     Description = kind.Desc
                 });
@@ -186,18 +185,18 @@ public sealed class AqCore : MelonMod
         GameObject host = k.FromFishing ? (FishingModel(k.Model) is byte[] b ? Load(k.Model, b) : GameObject.CreatePrimitive(PrimitiveType.Capsule)) : Load(k.Model);
         var fish = new GameObject("aq_Fish_" + k.Id);
         host.transform.SetParent(fish.transform, false);
-        Bounds b2 = Bounds(host);
-        float longest = Mathf.Max(b2.size.x, Mathf.Max(b2.size.y, b2.size.z));
+        Bounds bounds = Bounds(host);
+        float longest = Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z));
         // Scales the longest side to Size. A 0.5 m model with Size 0.11 gets scale 0.22, and empty
         // bounds keep scale 1.
         float s = longest > 0.0001f ? k.Size / longest : 1f;
         // Only when x is over 1.2 times z, e.g. x 0.4 and z 0.1, is the model turned so its length
         // runs along Z.
-        if (b2.size.x > b2.size.z * 1.2f) { host.transform.localRotation = Quaternion.Euler(0f, -90f, 0f); }  // nose to +Z
+        if (bounds.size.x > bounds.size.z * 1.2f) { host.transform.localRotation = Quaternion.Euler(0f, -90f, 0f); }  // nose to +Z
         host.transform.localScale = Vector3.one * s;
         // The bounds centre is scaled and rotated like the model, then negated, so the fish is
         // centred on its own origin.
-        host.transform.localPosition = -(host.transform.localRotation * (b2.center * s));
+        host.transform.localPosition = -(host.transform.localRotation * (bounds.center * s));
         // Removes colliders from the loaded model and from the capsule fallback alike.
         foreach (Collider c in fish.GetComponentsInChildren<Collider>(true)) { Object.Destroy(c); }
         foreach (Renderer r in fish.GetComponentsInChildren<Renderer>(true)) { r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; }
@@ -208,14 +207,14 @@ public sealed class AqCore : MelonMod
     private static GameObject FishBag(Kind k)
     {
         var bag = new GameObject("aq_Bag_" + k.Id);
-        GameObject v = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-        v.name = "Bag";
-        v.transform.SetParent(bag.transform, false);
+        GameObject sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+        sphere.name = "Bag";
+        sphere.transform.SetParent(bag.transform, false);
         // The sphere is 0.22 tall centred at 0.11, so it spans 0 to 0.22 and sits on the ground.
-        v.transform.localPosition = new Vector3(0f, 0.11f, 0f);
-        v.transform.localScale = new Vector3(0.2f, 0.22f, 0.2f);
+        sphere.transform.localPosition = new Vector3(0f, 0.11f, 0f);
+        sphere.transform.localScale = new Vector3(0.2f, 0.22f, 0.2f);
         // One shared transparent material, made once by Glass
-        v.GetComponent<Renderer>().sharedMaterial = Glass.Make("aq_bag", new Color(0.75f, 0.90f, 1.00f, 0.25f));
+        sphere.GetComponent<Renderer>().sharedMaterial = Glass.Make("aq_bag", new Color(0.75f, 0.90f, 1.00f, 0.25f));
         // A tie at its mouth
         GameObject tie = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         Object.Destroy(tie.GetComponent<Collider>());
