@@ -3,3 +3,4 @@ namespace UnityEngine.Rendering;
 
 public enum ShadowCastingMode { Off, On }
 public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
+public enum BlendMode { One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using MelonLoader;
 using UnityEngine;
+using UnityEngine.Rendering;
 using BELVIVIK.ElleFen;
 using Object = UnityEngine.Object;
 using WoodKit = BELVIVIK.WoodKit;
@@ -199,7 +200,7 @@ public sealed class AqCore : MelonMod
         host.transform.localPosition = -(host.transform.localRotation * (bounds.center * s));
         // Removes colliders from the loaded model and from the capsule fallback alike.
         foreach (Collider c in fish.GetComponentsInChildren<Collider>(true)) { Object.Destroy(c); }
-        foreach (Renderer r in fish.GetComponentsInChildren<Renderer>(true)) { r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; }
+        foreach (Renderer r in fish.GetComponentsInChildren<Renderer>(true)) { r.shadowCastingMode = ShadowCastingMode.Off; }
         return fish;
     }
 
@@ -328,16 +329,15 @@ internal static class Glass
         {
             m.SetOverrideTag("RenderType", "Transparent");
             Set(m, "_Surface", 1f); Set(m, "_Blend", 0f); Set(m, "_AlphaClip", 0f);
-            // Unity BlendMode values SrcAlpha and OneMinusSrcAlpha give standard alpha blending.
-            // Alpha itself blends One and OneMinusSrcAlpha.
-            Set(m, "_SrcBlend", 5f); Set(m, "_DstBlend", 10f);
-            Set(m, "_SrcBlendAlpha", 1f); Set(m, "_DstBlendAlpha", 10f);
+            // Standard alpha blending, with alpha itself blended One and OneMinusSrcAlpha.
+            Set(m, "_SrcBlend", (float)BlendMode.SrcAlpha); Set(m, "_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
+            Set(m, "_SrcBlendAlpha", (float)BlendMode.One); Set(m, "_DstBlendAlpha", (float)BlendMode.OneMinusSrcAlpha);
             // No depth write, so objects behind the glass still draw through it.
             Set(m, "_ZWrite", 0f);
             m.DisableKeyword("_ALPHATEST_ON");
             m.DisableKeyword("_ALPHAPREMULTIPLY_ON");
             m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
-            m.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
+            m.renderQueue = (int)RenderQueue.Transparent;
             // With both passes off, the glass neither casts shadows nor writes to a depth prepass.
             m.SetShaderPassEnabled("ShadowCaster", false);
             m.SetShaderPassEnabled("DepthOnly", false);
